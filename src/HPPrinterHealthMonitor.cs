@@ -162,12 +162,27 @@ namespace IXVEVO.PrinterHealthMonitor
 
         void WriteDiagonasticData()
         {
-
+            if (IsLogDumpingEnabled())
+            {
+                try
+                {
+                    absolutefilename = PrintReportFileName;
+                    File.WriteAllText(absolutefilename, DiagnosticsOutputBuffer);
+                    LoggerUtil.LogInfo("Diagnostic report written to [" + absolutefilename + "]");
+                }
+                catch (Exception exp)
+                {
+                    LoggerUtil.LogException(exp, "Failed to write the diagnostic report...");
+                }
+            }
         }
 
         void WriteDiagonasticData(string printQueueName, List<PsdrTestResponse> responses)
         {
-
+            foreach (PsdrTestResponse response in responses)
+            {
+                DiagnosticsOutputBuffer += GetFormattedStringForRunSingleTest(printQueueName, response);
+            }
         }
         #endregion Diagonase 
 
