@@ -786,6 +786,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 LoggerUtil.LogInfo("psdrMonitorConfigJson = [" + psdrMonitorConfigJson + "]");
                 int telemetrySendingSetting = GetTelemetrySendingSetting(psdrMonitorConfigJson);
                 int telemetrySendingFrequency = GetTelemetrySendingFrequency(psdrMonitorConfigJson);
+                hpPlusWebSettings.psdrConfigSettings.telemetrySendingFrequency = telemetrySendingFrequency;
 
                 
 
@@ -797,6 +798,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 else if (telemetrySendingSetting == SendTelemetryForSelectedModels)
                 {
                     List<string> modelsList = GetTelemetryEnabledPrintersList(psdrMonitorConfigJson);
+                    hpPlusWebSettings.psdrConfigSettings.telemetryEnabledPrintersList = modelsList;
                     LoggerUtil.LogInfo(" Turning on telemetry sending for specific models only...");
                 }
 

@@ -37,6 +37,7 @@ namespace Hp.PrintScanDoctor
     {
         public bool userOptInValue { get; set; }
         public int telemetrySendingFrequency { get; set; }
+        public List<string> telemetryEnabledPrintersList { get; set; }
     }
 
     public class PsdrResponse
