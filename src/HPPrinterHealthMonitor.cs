@@ -50,7 +50,7 @@ namespace IXVEVO.PrinterHealthMonitor
         private HpSmartAppConfigInfoResponse GetAppConfigInfoFromHPSmart()
         {
             LoggerUtil.LogEntry();
-            HpSmartAppConfigInfoResponse result = null;
+            HpSmartAppConfigInfoResponse result = new HpSmartAppConfigInfoResponse();
             try
             {
                 Task<HpSmartAppConfigInfoResponse> task = Task.Run(async () => await AppServiceClient.FetchAppConfigInfoFromHPSmart());
