@@ -260,7 +260,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
             foreach (HPDevice device in printerList ?? Enumerable.Empty<HPDevice>())
             {
-                if (!string.IsNullOrWhiteSpace(device.UUId) && printQueue.ContainerIDPnPData.ToLower().Contains(device.UUId.ToLower()))
+                if (!string.IsNullOrWhiteSpace(device.UUId) && !string.IsNullOrEmpty(printQueue.ContainerIDPnPData) && printQueue.ContainerIDPnPData.ToLower().Contains(device.UUId.ToLower()))
                 {
                     LoggerUtil.LogInfo("Found ContainerID match for [" + device.ModelName + "][" + device.IpAddress + "]");
                     action = CheckConnectionTypeAndAddPrintQueue("UUIDMatch", printQueue, device, ref printQueueList);
@@ -296,7 +296,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
                 if (!string.IsNullOrEmpty(printQueue.Name)) 
                 {
-                    if(printQueue.PortNamePnPData.ToLower().Contains("usb") && printQueue.Name.Equals(device.ModelName, StringComparison.CurrentCultureIgnoreCase))
+                    if(!string.IsNullOrEmpty(printQueue.PortNamePnPData) && printQueue.PortNamePnPData.ToLower().Contains("usb") && printQueue.Name.Equals(device.ModelName, StringComparison.CurrentCultureIgnoreCase))
                     {
                         LoggerUtil.LogInfo("Found USB model name match for [" + device.ModelName + "][" + device.IpAddress + "]");
                         action = CheckConnectionTypeAndAddPrintQueue("USBModelNameMatch", printQueue, device, ref printQueueList);
@@ -608,7 +608,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
                 foreach (HPDevice device in printerList ?? Enumerable.Empty<HPDevice>())
                 {
-                    if (targetPrinterUuid.ToLower().Equals(device.UUId.ToLower()))
+                    if (targetPrinterUuid.ToLower().Equals(device.UUId?.ToLower()))
                     {
                         LoggerUtil.LogInfo("Found UUId match for targetPrinterUuid. Online printer: [" + device.ModelName + "][" + device.IpAddress + "][" + device.UUId + "]");
 

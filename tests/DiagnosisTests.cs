@@ -8,11 +8,16 @@ namespace IXVEVO.PrinterHealthMonitor.Tests
     public class DiagnosisTest
     {
         // The example machine: a queue matched by UUID, one by full model name, a queue of another maker,
-        // a scan-only queue, a USB queue whose printer is on the network, and the roam queue.
+        // a scan-only queue, a USB queue whose printer is on the network, and the roam queue;
+        // ahead of them, queues without PnP data, which must not end the matching.
         [Fact]
         public async Task Report_HoldsMatchedQueuesAndRoamQueue_WithoutLowInkTest()
         {
-            MonitorRun run = await MonitorRun.Start(MonitorRun.ExampleMachine(), MonitorRun.ExampleMonitorConfig());
+            JObject machine = MonitorRun.ExampleMachine();
+            ((JArray)machine["printQueues"]).Insert(0, JObject.Parse("{\"name\": \"Velvito Fax\", \"manufacturer\": \"Velvito\", \"containerIDPnPData\": \"\"}"));
+            ((JArray)machine["printQueues"]).Insert(0, JObject.Parse("{\"name\": \"Microsoft Print to PDF\", \"manufacturer\": \"Microsoft\"}"));
+
+            MonitorRun run = await MonitorRun.Start(machine, MonitorRun.ExampleMonitorConfig());
 
             Assert.Equal(9, Regex.Matches(run.Report, "TEST ID: ").Count);
             foreach (string queue in new[] { "Velvito Desk 4100 (Network)", "Velvito Jet 2100", "IXVEVO Smart Printing" })

@@ -53,8 +53,10 @@ namespace IXVEVO.PrinterHealthMonitor.Tests
             invalidMachine["driverProperties"]["IXVEVO Smart Printing"]["JobLocalNW_Device_IPAddress"] = "192.168.1";
             Task<MonitorRun> invalid = MonitorRun.Start(invalidMachine, MonitorRun.ExampleMonitorConfig());
 
-            // The printer is now found at an IPv6 address; the stored IPv4 address gets its IPv4 address.
-            MonitorRun run = await MonitorRun.Start(MonitorRun.ExampleMachine(), MonitorRun.ExampleMonitorConfig());
+            // The printer is now found at an IPv6 address, after a printer without a UUID; the stored IPv4 address gets its IPv4 address.
+            JObject machine = MonitorRun.ExampleMachine();
+            ((JArray)machine["onlinePrinters"]).Insert(0, JObject.Parse("{\"modelName\": \"Jet 100\", \"ipAddress\": \"192.168.1.50\", \"connection\": \"Network\"}"));
+            MonitorRun run = await MonitorRun.Start(machine, MonitorRun.ExampleMonitorConfig());
             Assert.Equal("192.168.1.45", StoredAddress(run));
             Assert.True((bool)run.Machine["smartDriverUpgraded"]);
             Assert.Null(run.Machine["smartDriverInstalled"]);
