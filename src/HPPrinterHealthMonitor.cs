@@ -91,9 +91,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 {
                     DetectedProblemsList += "\tLIST OF PROBLEMS DETECTED:" + Environment.NewLine;
 
-                    IEnumerable<Problem> ProblemList = response.DiagnoseInfo.DetectedProblemsList;
-
-                    foreach (Problem prob in ProblemList ?? Enumerable.Empty<Problem>())
+                    foreach (Problem prob in response.DiagnoseInfo.DetectedProblemsList ?? Enumerable.Empty<Problem>())
                     {
                         DetectedProblemsList += "\t\t=====> " + prob.Description + Environment.NewLine;
                     }
@@ -104,9 +102,8 @@ namespace IXVEVO.PrinterHealthMonitor
                 if (response.FixInfo.AttemptedFixActionList != null)
                 {
                     AttemptedFixActionList += "\r\n\r\n\tLIST OF AUTO FIX ACTIONS PERFORMED:";
-                    IEnumerable<FixAction> fixActionList = response.FixInfo.AttemptedFixActionList;
 
-                    foreach (FixAction fix in fixActionList ?? Enumerable.Empty<FixAction>())
+                    foreach (FixAction fix in response.FixInfo.AttemptedFixActionList ?? Enumerable.Empty<FixAction>())
                     {
                         AttemptedFixActionList += string.Format("\r\n\t\t====> [{0}] [{1}] [{2}]", fix.ProblemId.ToString().PadRight(30), fix.Description, fix.Status) ;
                     }
@@ -256,9 +253,7 @@ namespace IXVEVO.PrinterHealthMonitor
         {
             bool action = false;
 
-            IEnumerable<HPDevice> printerList = onlinePrinters;
-
-            foreach (HPDevice device in printerList ?? Enumerable.Empty<HPDevice>())
+            foreach (HPDevice device in onlinePrinters ?? Enumerable.Empty<HPDevice>())
             {
                 if (!string.IsNullOrWhiteSpace(device.UUId) && !string.IsNullOrEmpty(printQueue.ContainerIDPnPData) && printQueue.ContainerIDPnPData.ToLower().Contains(device.UUId.ToLower()))
                 {
@@ -277,9 +272,7 @@ namespace IXVEVO.PrinterHealthMonitor
         {
             bool action = false;
 
-            IEnumerable<HPDevice> printerList = onlinePrinters;
-
-            foreach (HPDevice device in printerList ?? Enumerable.Empty<HPDevice>())
+            foreach (HPDevice device in onlinePrinters ?? Enumerable.Empty<HPDevice>())
             {
                 if (!string.IsNullOrEmpty(device.FullModelName))
                 {
@@ -604,9 +597,7 @@ namespace IXVEVO.PrinterHealthMonitor
             try
             {
                 //We use the online printer list which has already been retrieved 
-                IEnumerable<HPDevice> printerList = onlinePrinters;
-
-                foreach (HPDevice device in printerList ?? Enumerable.Empty<HPDevice>())
+                foreach (HPDevice device in onlinePrinters ?? Enumerable.Empty<HPDevice>())
                 {
                     if (targetPrinterUuid.ToLower().Equals(device.UUId?.ToLower()))
                     {
