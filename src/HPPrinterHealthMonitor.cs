@@ -366,7 +366,7 @@ namespace IXVEVO.PrinterHealthMonitor
                         {
                             LoggerUtil.LogInfo("PrintQueueName=" + qEntry.Key);
 
-                            System.Collections.Generic.List<PsdrTestResponse> responseList = new List<PsdrTestResponse>();
+                            List<PsdrTestResponse> responseList = new List<PsdrTestResponse>();
                             foreach (TestId testId in Enum.GetValues(typeof(TestId)))
                             {
                                 if (testId != TestId.LowInkTest)
@@ -389,7 +389,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 if(psdr.IsRoamQueueInstalled(out RqueueInstallPath))
                 {
                     isRQueueInstalled = true;
-                    System.Collections.Generic.List<PsdrTestResponse> responseList = new List<PsdrTestResponse>();
+                    List<PsdrTestResponse> responseList = new List<PsdrTestResponse>();
 
                     foreach (TestId testId in Enum.GetValues(typeof(TestId)))
                     {
@@ -436,7 +436,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
                 foreach (var queryObj in mySearch.Get())
                 {
-                    UserName = ((System.Management.ManagementObject)queryObj)["UserName"].ToString();
+                    UserName = queryObj["UserName"].ToString();
                     if (UserName != "")
                         break;
                 }
